@@ -1,0 +1,27 @@
+using System.Data.SqlClient;
+using System.Web;
+
+namespace WeldaRio.DBSqlUtils
+{
+    public static class CDBSql
+    {
+        /// <summary>
+        /// Every call builds the same string, so ADO.NET connection pooling treats all connections
+        /// as one pool.
+        /// </summary>
+        public static string Construct_SQL_SERVER_ConnectionString()
+        {
+            string construct = "";
+
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.UserID = "readings_user";
+            builder.Password = "<password>";
+            builder.InitialCatalog = "ReadingsDb";
+            builder.DataSource = "203.0.113.10";
+
+            construct = builder.ConnectionString;
+
+            return construct;
+        }
+    }
+}
