@@ -186,7 +186,7 @@ namespace WeldaRio.Controller
     public bool SendMail(string stTo, string stSubject, string stBody)
     {
       MailMessage mmMsg = new MailMessage("portale@portal.example", stTo, stSubject, stBody);
-      SmtpClient smtpClient = new SmtpClient("in-v3.mailjet.com");
+      SmtpClient smtpClient = new SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpServer"] ?? "in-v3.mailjet.com");
       smtpClient.Port = 25;
       smtpClient.UseDefaultCredentials = false;
       NetworkCredential nc = new NetworkCredential("MAILJET_API_KEY_PLACEHOLDER","MAILJET_SECRET_KEY_PLACEHOLDER");

@@ -5,6 +5,8 @@ namespace WeldaRio.DBSqlUtils
 {
     public static class CDBSql
     {
+        public static string stConn = Construct_SQL_SERVER_ConnectionString();
+
         /// <summary>
         /// Every call builds the same string, so ADO.NET connection pooling treats all connections
         /// as one pool.
@@ -17,7 +19,7 @@ namespace WeldaRio.DBSqlUtils
             builder.UserID = "readings_user";
             builder.Password = "<password>";
             builder.InitialCatalog = "ReadingsDb";
-            builder.DataSource = "203.0.113.10";
+            builder.DataSource = System.Configuration.ConfigurationManager.AppSettings["DbServer"] ?? "203.0.113.10";
 
             construct = builder.ConnectionString;
 
