@@ -85,7 +85,7 @@ static class Tds
 
     static void Send(Stream s, byte[] data)
     {
-        for (int pos = 0, id = 1; pos < data.Length || pos == 0; id++)
+        for (int pos = 0, id = 1; ; id++)
         {
             int n = Math.Min(4088, data.Length - pos);
             bool last = pos + n == data.Length;
