@@ -16,8 +16,8 @@ namespace WeldaRio.DBSqlUtils
             string construct = "";
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.UserID = "readings_user";
-            builder.Password = "<password>";
+            builder.UserID = System.Configuration.ConfigurationManager.AppSettings["DbUser"];
+            builder.Password = System.Configuration.ConfigurationManager.AppSettings["DbPassword"];
             builder.InitialCatalog = "ReadingsDb";
             builder.DataSource = System.Configuration.ConfigurationManager.AppSettings["DbServer"] ?? "203.0.113.10";
 
