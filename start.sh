@@ -1,7 +1,8 @@
 #!/bin/bash
 # Starts PostgreSQL (creating ReadingsDb from db/ReadingsDb.sql when missing), the SQL Server stand-in,
 # the mail stand-in, installs the node-server stand-in in /N1000RG_Server, then starts the web application
-# (fastcgi-mono-server4 behind nginx on 127.0.0.1:8080) and serves until stopped. Build first: see README.md.
+# (fastcgi-mono-server4 behind nginx on 127.0.0.1:8080, in the plants' Italian culture) and serves until stopped.
+# Build first: see README.md.
 cd "$(dirname "$0")"
 PG="Host=127.0.0.1;Username=readings_user;Password=readings;Database=readingsdb"
 pg_ctlcluster $(pg_lsclusters -h | head -1 | cut -d' ' -f1,2) start 2>/dev/null
@@ -14,6 +15,6 @@ rm -rf /N1000RG_Server && cp -r stubs/N1000RG_Server/bin/publish /N1000RG_Server
 trap 'kill $(jobs -p) 2>/dev/null' EXIT INT TERM
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$PG" &
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox "$PWD/src/App_Data/Mailbox" &
-fastcgi-mono-server4 /applications=/:"$PWD/src" /socket=tcp:127.0.0.1:9000 &
+LANG=it_IT.UTF-8 fastcgi-mono-server4 /applications=/:"$PWD/src" /socket=tcp:127.0.0.1:9000 &
 nginx -p "$PWD/" -c "$PWD/nginx.conf" &
 wait

@@ -21,7 +21,8 @@ namespace WeldaRio.Controller
 
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("SELECT count (t_HcaReadings.DeviceID) " +
                     "FROM t_HcaReadings inner join t_heaters on (t_HcaReadings.DeviceID = t_heaters.id_Heater and t_HcaReadings.DeviceSN = t_heaters.SN) " +
-                    "inner join t_Concs on t_heaters.ConcSN = t_Concs.SN WHERE t_HcaReadings.ReadingDate = '" + yesterday.ToShortDateString() + "' AND t_Concs.SN = @sn", cn);
+                    "inner join t_Concs on t_heaters.ConcSN = t_Concs.SN WHERE t_HcaReadings.ReadingDate = @yesterday AND t_Concs.SN = @sn", cn);
+                cmd.Parameters.AddWithValue("@yesterday", yesterday);
                 // A null serial is sent as SQL NULL, which equals no SN, so the count comes back
                 // as 0.
                 cmd.Parameters.AddWithValue("@sn", (object)sn ?? System.DBNull.Value);

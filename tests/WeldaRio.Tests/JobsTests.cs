@@ -103,6 +103,7 @@ public class JobsTests
         Sql($@"INSERT INTO t_heaters VALUES (301, 30301, 9003, 31, 'K'), (302, 30302, 9003, 32, 'K'), (401, 40401, 9004, 41, 'K');
                INSERT INTO t_HcaReadings (DeviceID, DeviceSN, ReadingDate, ReadingValue) VALUES
                (301, 30301, '{D(Y)}', 1), (302, 30302, '{D(Y)}', 1), (302, 30302, '{D(Y.AddDays(-1))}', 1), (401, 40401, '{D(Y)}', 1)");
+        // the program runs in the Italian culture (start.sh), whose dates are day-first
         Assert.Equal("Readings:  2", await Get("InfoReadings?sn=9003"));
         Assert.Equal("Readings:  0", await Get("InfoReadings?sn="));
     }
