@@ -138,7 +138,7 @@ namespace WeldaRio.Controller
       string sig1 = "CONTOSO METERING S.r.l.<br/>";
       string sig2 = "Via Esempio 1, 00000 CITTA (XX) ITALIA<br/>";
       string sig3 = "Tel +39 000 0000000<br/>";
-      string sig4 = "<a href=http:\\www.contoso.example>www.contoso.example/</a><br/>";
+      string sig4 = "<a href=http://www.contoso.example>www.contoso.example/</a><br/>";
       string footer = "</body></html>";
 
       return $"{signature}{Environment.NewLine}{sig1}{Environment.NewLine}{sig2}{Environment.NewLine}{sig3}{Environment.NewLine}{Environment.NewLine}{sig4}{Environment.NewLine}{Environment.NewLine}{footer}";
@@ -202,6 +202,11 @@ namespace WeldaRio.Controller
       catch (Exception ex)
       {
         return false;
+      }
+      finally
+      {
+        mmMsg.Dispose();
+        smtpClient.Dispose();
       }
     }
 
@@ -271,7 +276,7 @@ namespace WeldaRio.Controller
         return "[201]\r\n";
       }
       log.serverLogMessage($"Received POST from Conc: " + ConcSN.ToString(), c_Logger.eLoggingLevel._0_Debug);
-      CGlobal.requestCounter++;
+      Interlocked.Increment(ref CGlobal.requestCounter);
 
       List<string> param = new List<string>();
       param.Add(ConcSN.ToString().Trim());
@@ -357,7 +362,8 @@ namespace WeldaRio.Controller
                   object dateToClose = DBNull.Value;
 
                   DateTime dtRead = DateTime.Now;
-                  DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtRead);
+                  if (!DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtRead))
+                    dtRead = DateTime.Now;
 
 
                   if (endSeasonDate == DateTime.MinValue)
@@ -393,6 +399,7 @@ namespace WeldaRio.Controller
 
                     int nUR = reading.Value.UR;
                     int error = reading.Value.Failure.ErrorCode;
+                    dtTime = DateTime.MinValue;
                     if (error > 0)
                       SEWMBUS.CUtils.ConvertTMTCTimeStampToDate2(reading.Value.Failure.stTime, ref dtTime);
                     object dtTimeToDB = DBNull.Value; if (dtTime != DateTime.MinValue) dtTimeToDB = dtTime;
@@ -451,7 +458,8 @@ namespace WeldaRio.Controller
 
 
                   DateTime dtPacket = DateTime.Now;
-                  DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtPacket);
+                  if (!DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtPacket))
+                    dtPacket = DateTime.Now;
                   CMBusPacket packet = new CMBusPacket(dr["CURRENT READING"].ToString(), counterWmbusKey.TrimStart().TrimEnd(), dtPacket);
                   int typology = 0;
                   if (packet.MediumField == CMBusPacket.DEVICE_TYPE_IDENTIFICATION.DEVICE_TYPE_HEAT_METERING_OUTLET)
