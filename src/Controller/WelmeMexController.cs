@@ -361,7 +361,7 @@ namespace WeldaRio.Controller
 
                   object dateToClose = DBNull.Value;
 
-                  DateTime dtRead = DateTime.Now;
+                  DateTime dtRead;
                   if (!DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtRead))
                     dtRead = DateTime.Now;
 
@@ -378,8 +378,6 @@ namespace WeldaRio.Controller
                   //NOTA (il valore degli HCA viene riportato a partire dal giorno di installazione 
                   //compresi tutti i giorni successifi). 
 
-
-                  DateTime dtTime = DateTime.MinValue;
 
                   int heaterId = Int32.Parse(dr["ID"].ToString());
                   int heaterSN = Int32.Parse(dr["SN"].ToString());
@@ -399,7 +397,7 @@ namespace WeldaRio.Controller
 
                     int nUR = reading.Value.UR;
                     int error = reading.Value.Failure.ErrorCode;
-                    dtTime = DateTime.MinValue;
+                    DateTime dtTime = DateTime.MinValue;
                     if (error > 0)
                       SEWMBUS.CUtils.ConvertTMTCTimeStampToDate2(reading.Value.Failure.stTime, ref dtTime);
                     object dtTimeToDB = DBNull.Value; if (dtTime != DateTime.MinValue) dtTimeToDB = dtTime;
@@ -457,7 +455,7 @@ namespace WeldaRio.Controller
                   int heaterSN = Int32.Parse(dr["SN"].ToString()); ;
 
 
-                  DateTime dtPacket = DateTime.Now;
+                  DateTime dtPacket;
                   if (!DateTime.TryParse(dr["CURRENT READING DATE"].ToString(), out dtPacket))
                     dtPacket = DateTime.Now;
                   CMBusPacket packet = new CMBusPacket(dr["CURRENT READING"].ToString(), counterWmbusKey.TrimStart().TrimEnd(), dtPacket);
