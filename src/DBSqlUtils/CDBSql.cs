@@ -13,17 +13,13 @@ namespace WeldaRio.DBSqlUtils
         /// </summary>
         public static string Construct_SQL_SERVER_ConnectionString()
         {
-            string construct = "";
-
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.UserID = System.Configuration.ConfigurationManager.AppSettings["DbUser"];
             builder.Password = System.Configuration.ConfigurationManager.AppSettings["DbPassword"];
             builder.InitialCatalog = "ReadingsDb";
             builder.DataSource = System.Configuration.ConfigurationManager.AppSettings["DbServer"] ?? "203.0.113.10";
 
-            construct = builder.ConnectionString;
-
-            return construct;
+            return builder.ConnectionString;
         }
     }
 }
