@@ -85,7 +85,7 @@ namespace WeldaRio.Controller
 
 
       string HcaSelect =@"SELECT t_heaters.id_Heater as idHeater, t_heaters.SN as SnHCA, t_apartments.ApartmentCode as AppCode,t_apartments.User_Denomination as AppName,t_apartments.User_Last_Name as UserName, t_heaters.Room as Stanza FROM t_heaters join t_apartments on t_heaters.id_Apartment = t_apartments.ID WHERE ";
-      sql = $"{HcaSelect} {string.Join(" or ", HCAWhere)} {""}";
+      sql = $"{HcaSelect} {string.Join(" or ", HCAWhere)}";
       DataTable dtLista = new DataTable();
 
       try
@@ -104,7 +104,7 @@ namespace WeldaRio.Controller
 
 
         string CounterSelect= "SELECT h.id_Counter as idCounter,h.PC_MBUS_SN as SnMBus, a.ApartmentCode as AppCode, a.User_Denomination as AppName, a.User_Last_Name as UserName,h.Room as Stanza FROM t_counters as h join t_apartments as a on h.id_Apartment = a.ID Where ";
-        sql = $"{CounterSelect} {string.Join(" or ", CountersWhere)} {""}";
+        sql = $"{CounterSelect} {string.Join(" or ", CountersWhere)}";
         dtLista = new DataTable();
         if (ExecuteQueryGetTable(sql, ref dtLista))
         {
@@ -162,7 +162,6 @@ namespace WeldaRio.Controller
     public bool ExecuteQueryGetTable(string stSelectCommand, ref DataTable tblRet, SqlParameter[] sqlParams = null)
     {
       SqlConnection cnn = new SqlConnection(CDBSql.stConn);
-      SqlCommand cmd = new SqlCommand(stSelectCommand, cnn);
       tblRet = new DataTable();
       SqlDataAdapter sqlDA = new SqlDataAdapter(stSelectCommand, cnn);
 
@@ -330,7 +329,7 @@ namespace WeldaRio.Controller
 
           if (sltDtKeys.Rows.Count > 0)
           {
-            if ((bool)sltDtKeys.Rows[0]["Bloccato"] == true)
+            if ((bool)sltDtKeys.Rows[0]["Bloccato"])
             {
               return false;
             }
@@ -452,7 +451,7 @@ namespace WeldaRio.Controller
                   DateTime dtTime = DateTime.MinValue;
 
                   int heaterId = Int32.Parse(dr["ID"].ToString());
-                  int heaterSN = Int32.Parse(dr["SN"].ToString()); ;
+                  int heaterSN = Int32.Parse(dr["SN"].ToString());
 
 
                   DateTime dtPacket;
@@ -537,7 +536,7 @@ namespace WeldaRio.Controller
 
                       foreach (var reading in readings.Reverse())
                       {
-                        double nUR = (double)reading.Value;
+                        double nUR = reading.Value;
                         int error = packet.Error_Field.ErrorCode;
                         object dtTimeToDB = DBNull.Value;
                         if (error > 0)
