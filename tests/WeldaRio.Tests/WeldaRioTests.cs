@@ -5,7 +5,7 @@ using static WeldaRio.Tests.Portal;
 
 namespace WeldaRio.Tests;
 
-public class JobsTests
+public class WeldaRioTests
 {
     const string Key = "000102030405060708090A0B0C0D0E0F";
     static string D(DateTime d) => d.ToString("yyyy-MM-dd");
